@@ -56,9 +56,9 @@ new Port<object>(),
                 if(message.Body.TouchSensorOn) {
 									this.StateChanged = true;
                 this.State.MotorEnabled = false;
-                                 drive.SetDrivePowerRequest LNXTDriveOperationson = new drive.SetDrivePowerRequest();
+                                 drive.SetDrivePowerRequest driveRequest = new drive.SetDrivePowerRequest();
                
-                this.LegoNXTDrivev2Port.SetDrivePower(LNXTDriveOperationson);
+                this.LegoNXTDrivev2Port.SetDrivePower(driveRequest);
 
                 }
                 Complete.Post(EmptyValue.SharedInstance);
