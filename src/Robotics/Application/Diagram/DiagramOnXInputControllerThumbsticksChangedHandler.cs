@@ -43,9 +43,9 @@ new Port<object>(),
             private void _joinAlphaHandler(object[] args)
             {
                 Microsoft.Robotics.Services.Drive.Proxy.SetDrivePowerRequest driveRequest = new Microsoft.Robotics.Services.Drive.Proxy.SetDrivePowerRequest();
-                JoinAlpha status = new JoinAlpha(args);
-                driveRequest.LeftWheelPower = status.msg0.LeftY;
-                driveRequest.RightWheelPower = status.msg0.RightY;
+                JoinAlpha joined = new JoinAlpha(args);
+                driveRequest.LeftWheelPower = joined.Thumbsticks.LeftY;
+                driveRequest.RightWheelPower = joined.Thumbsticks.RightY;
                
                 base.LegoNXTDrivev2Port.SetDrivePower(driveRequest);
       
@@ -58,15 +58,15 @@ new Port<object>(),
 
             private class JoinAlpha
             {
-            		public DiagramState msg;
-            		public Microsoft.Robotics.Services.Sample.XInputGamepad.Proxy.Thumbsticks msg0;
+            		public DiagramState State;
+            		public Microsoft.Robotics.Services.Sample.XInputGamepad.Proxy.Thumbsticks Thumbsticks;
                 public JoinAlpha()
                 {}
                 
                 public JoinAlpha(object[] args)
                 {
-                    this.msg = (DiagramState)args[0];
-                    this.msg0 = (Microsoft.Robotics.Services.Sample.XInputGamepad.Proxy.Thumbsticks)args[1];
+                    this.State = (DiagramState)args[0];
+                    this.Thumbsticks = (Microsoft.Robotics.Services.Sample.XInputGamepad.Proxy.Thumbsticks)args[1];
                 }
             }
 
@@ -101,11 +101,11 @@ new Port<object>(),
                 // Handler for ThumbsticksChanged from
                 // XInputGamepadService.XInputController
                 // Process States  
-                DiagramState tmpmsg0 = new DiagramState();
-                tmpmsg0.MotorEnabled = this.State.MotorEnabled;
-                if(tmpmsg0.MotorEnabled){
+                DiagramState state = new DiagramState();
+                state.MotorEnabled = this.State.MotorEnabled;
+                if(state.MotorEnabled){
               	  Increment();
-                _joinAlphaPorts[0].Post(tmpmsg0);
+                _joinAlphaPorts[0].Post(state);
                   }
                 Decrement();
                 yield return WaitUntilComplete();
