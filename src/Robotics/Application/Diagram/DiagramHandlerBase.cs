@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
-using System.Xml;
 using Microsoft.Ccr.Core;
 using Microsoft.Dss.ServiceModel.Dssp;
 using W3C.Soap;
@@ -131,7 +130,7 @@ namespace Robotics.Application.Diagram
 
             protected void FaultHandler(Fault fault, string msg)
             {
-                _service.LogError((XmlQualifiedName)null, msg, fault);
+                _service.LogError(null, msg, fault);
             }
 
             protected static string Stringize(object obj)
